@@ -1,0 +1,7 @@
+namespace Agent.Generic
+{
+    public abstract class GenericObject 
+    {
+        public string Id { get; protected set; }
+    }
+}

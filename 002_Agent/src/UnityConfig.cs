@@ -1,0 +1,59 @@
+using System;
+using Agent.Components;
+using Agent.Processes;
+using Unity;
+using Unity.Lifetime;
+using Unity.Registration;
+using Unity.WebApi;
+
+namespace Agent
+{
+    public static class UnityConfig
+    {
+        /// <summary>
+        /// Built lazily in RegisterComponents; calling either getter before that throws because
+        /// _container is still null.
+        /// </summary>
+        private static Lazy<IUnityContainer> _container { get; set; }
+
+        private static IUnityContainer GetContainer()
+        {
+            var container = new UnityContainer();
+            container.AddNewExtension<Unity.log4net.Log4NetExtension>();
+
+            return container;
+        }
+
+        public static IUnityContainer GetConfiguredContainer()
+        {
+            return _container.Value;
+        }
+
+        public static UnityDependencyResolver GetDependencyResolver()
+        {
+            return new UnityDependencyResolver(UnityConfig._container.Value);
+        }
+
+        public static void RegisterComponents()
+        {
+            _container = new Lazy<IUnityContainer>(() =>
+            {
+                return GetContainer();
+            });
+
+            // Process classes are transient, so each resolve gives a new object to Init; the
+            // managers, watcher and services are single shared instances.
+            _container.Value.RegisterType<ManagedProcess>(new InjectionMember[] { });
+            _container.Value.RegisterType<PostgresManagedProcess>(new InjectionMember[] { });
+            _container.Value.RegisterType<VaultManagedProcess>(new InjectionMember[] { });
+            _container.Value.RegisterType<StudioManagedProcess>(new InjectionMember[] { });
+
+            _container.Value.RegisterSingleton<ProcessManager>(new InjectionMember[] { });
+            _container.Value.RegisterSingleton<ComponentManager>(new InjectionMember[] { });
+            _container.Value.RegisterSingleton<StudioWatcher>(new InjectionMember[] { });
+            
+            _container.Value.RegisterSingleton<AgentService>(new InjectionMember[] { });
+            _container.Value.RegisterSingleton<AgentNotifyService>(new InjectionMember[] { });
+        }
+    }
+}
