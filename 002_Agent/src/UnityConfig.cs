@@ -3,7 +3,7 @@ using Agent.Components;
 using Agent.Processes;
 using Unity;
 using Unity.Lifetime;
-using Unity.Registration;
+using Unity.Injection;
 using Unity.WebApi;
 
 namespace Agent

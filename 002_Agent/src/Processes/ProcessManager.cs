@@ -32,8 +32,8 @@ namespace Agent.Processes
             _processStorage = processStorage;
             _logger = logger;
             
-            // _isStarted becomes true only once the background task runs, so actions queued right
-            // after construction can be rejected with a "not running" error.
+            // _isStarted is set before the background task runs, so actions queued right after
+            // construction wait in the queue.
             LaunchProcessManager();
         }
 
@@ -43,6 +43,7 @@ namespace Agent.Processes
             {
                 if (!_isStarted)
                 {
+                    _isStarted = true;
                     Task.Run(() => ExecuteProcessManager());
                 }
                 else
@@ -106,8 +107,6 @@ namespace Agent.Processes
 
         private void ExecuteProcessManager()
         {
-            _isStarted = true;
-
             ProcessAction action = null;
 
             // An exception from one action is logged and the loop goes on; a missing process id

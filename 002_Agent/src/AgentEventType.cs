@@ -1,0 +1,10 @@
+namespace Agent
+{
+    public enum AgentEventType
+    {
+        Start,
+        Stop,
+        StartDev,
+        StopDev
+    }
+}

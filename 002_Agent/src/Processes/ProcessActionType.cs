@@ -1,0 +1,8 @@
+namespace Agent.Processes
+{
+    public enum ProcessActionType
+    {
+        START,
+        STOP
+    }
+}
