@@ -12,9 +12,8 @@ trap 'rm -rf "$obj"' EXIT
 
 dotnet build "$stubs/../002_Agent/Agent.csproj" -nologo -v q -o "$root/Agent"
 dotnet build "$stubs/StandIns/StandIns.csproj" -nologo -v q -o "$obj"
-gcc -shared -fPIC "$stubs/kernel32/kernel32.c" -o "$root/Agent/libkernel32.so"
 
-for exe in Vault/vault Server/Server DevBot/DevBot OCR/OCR Studio/RPADevStudio Setup; do
+for exe in Vault/vault Server/Server DevBot/DevBot OCR/OCR Studio/Studio Setup; do
     mkdir -p "$(dirname "$root/$exe")"
     cp "$obj/StandIns.exe" "$root/$exe.exe"
 done

@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Agent
@@ -15,6 +16,7 @@ namespace Agent
         private readonly NotifyIcon _notifyIcon;
         private readonly AgentService _agentService;
         private readonly AgentConfig _agentConfig;
+        private readonly SynchronizationContext _uiContext;
 
         private bool _devStarted;
 
@@ -22,6 +24,7 @@ namespace Agent
         {
             _logger = logger;
             _agentConfig = agentConfig;
+            _uiContext = new WindowsFormsSynchronizationContext();
 
             _notifyIcon = new NotifyIcon() {
                 Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location),
@@ -31,7 +34,9 @@ namespace Agent
             _notifyIcon.MouseClick += NotifyIcon_MouseClick;
 
             _agentService = agentService;
-            _agentService.AgentEvent += AgentService_AgentEvent;
+            // Agent events come from worker threads; the icon belongs to the thread that runs the
+            // message loop, which must also create its window.
+            _agentService.AgentEvent += agentEventType => _uiContext.Post(_ => AgentService_AgentEvent(agentEventType), null);
         }
 
         private void NotifyIcon_MouseClick(object sender, MouseEventArgs e)
