@@ -2,11 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using CustomBA;
-using CustomBA.Model;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
-using Engine = CustomBA.Model.Engine;
 
 namespace Wix.ManagedBA
 {
@@ -19,6 +16,8 @@ namespace Wix.ManagedBA
         private const string BUNDLE_CACHE_PATH_KEY = "BundleCachePath";
         private const string BUNDLE_UPGRADE_CODE_KEY = "BundleUpgradeCode";
         private const string BUNDLE_DISPLAY_NAME_KEY = "DisplayName";
+
+        private static Engine Engine { get { return CustomBA.Model.Engine; } }
 
         public static string GetBundleCachePath(string bundleId)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CustomBA.Model;
 using Jose;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -394,7 +394,7 @@ namespace Wix.ManagedBA
                     {
                         if (this.Downgrade || this.root.DetectState == DetectionState.Same)
                         {
-                            CustomBA.Model.Result = HResult.HResultFromWin32(ErrorMessages.ERROR_PRODUCT_VERSION);
+                            CustomBA.Model.Result = HResult.HResultFromWin32(Win32Error.ERROR_PRODUCT_VERSION);
                             String message = this.Downgrade
                                 ? Application.Current.Resources["Downgrade"].ToString()
                                 : Application.Current.Resources["SameVersion"].ToString();
@@ -463,7 +463,7 @@ namespace Wix.ManagedBA
                 if (this.root.Canceled)
                 {
                     this.root.InstallState = InstallationState.Failed;
-                    CustomBA.Model.Result = HResult.HResultFromWin32(ErrorMessages.ERROR_INSTALL_USEREXIT);
+                    CustomBA.Model.Result = HResult.HResultFromWin32(Win32Error.ERROR_INSTALL_USEREXIT);
                     if (CustomBA.Model.Command.Display != Display.Full)
                         FinishInstallation();
                     return;
@@ -750,7 +750,7 @@ namespace Wix.ManagedBA
                 if (e.IsCanceled)
                 {
                     CustomBA.Model.Engine.Log(LogLevel.Verbose, "Download packages from Amazon S3 was canceled.");
-                    CustomBA.Model.Result = HResult.HResultFromWin32(ErrorMessages.ERROR_INSTALL_USEREXIT);
+                    CustomBA.Model.Result = HResult.HResultFromWin32(Win32Error.ERROR_INSTALL_USEREXIT);
                     StatisticsUtility.SendEventAsync("Download cancelled");
                 }
                 else if (e.IsFaulted)
@@ -796,7 +796,7 @@ namespace Wix.ManagedBA
         {
             lock (this)
             {
-                if (this.root.Canceled || e.ErrorCode == ErrorMessages.ERROR_CANCELLED || e.ErrorCode == ErrorMessages.ERROR_INSTALL_USEREXIT)
+                if (this.root.Canceled || e.ErrorCode == Win32Error.ERROR_CANCELLED || e.ErrorCode == Win32Error.ERROR_INSTALL_USEREXIT)
                 {
                     Message =
                         Application.Current.Resources["RootViewErrorCode"].ToString() + " " + e.ErrorCode + ". " + e.ErrorMessage + ". " +

@@ -1,4 +1,3 @@
-using Kajabity.Tools.Java;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.Collections.Generic;
@@ -121,7 +120,7 @@ namespace Wix.ManagedBA
         {
             // A restart counts as required only if the apply reported one and the command line
             // does not forbid restarts.
-            get { return this.RestartResult != ApplyRestart.None && this.Command.Restart > RestartType.Never; }
+            get { return this.RestartResult != ApplyRestart.None && this.Command.Restart > Restart.Never; }
         }
 
         /// Indicates if the user has been prompted for restart (meaning a restart is required after executed).
@@ -138,7 +137,7 @@ namespace Wix.ManagedBA
                 {
                     // When not set explicitly, a restart is allowed without asking if the UI is
                     // below full display or if the restart mode is more permissive than Prompt.
-                    return (this.RestartRequired && ((this.Command.Display < Display.Full) || (this.Command.Restart > RestartType.Prompt)));
+                    return (this.RestartRequired && ((this.Command.Display < Display.Full) || (this.Command.Restart > Restart.Prompt)));
                 }
             }
         }
