@@ -84,14 +84,20 @@ namespace Wix.ManagedBA
                         Logger.InfoFormat("Download '{0}' to '{1}'", download.Item2, download.Item1);
                         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(download.Item1)));
 
+                        // Copied here rather than by the SDK, whose progress events come later from
+                        // the thread pool, so that progress is in order and ends with the download.
                         using (var response = await client.GetObjectAsync(bucket, download.Item2, token))
+                        using (var file = File.Create(download.Item1))
                         {
-                            response.WriteObjectProgressEvent += (sender, e) => DownloadProgressEvent?.Invoke(null,
-                                new DownloadProgressArgs { TransferredBytes = doneBytes + e.TransferredBytes, TotalBytes = totalBytes });
-                            await response.WriteResponseStreamToFileAsync(download.Item1, false, token);
+                            var buffer = new byte[81920];
+                            int read;
+                            while ((read = await response.ResponseStream.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
+                            {
+                                await file.WriteAsync(buffer, 0, read, token);
+                                doneBytes += read;
+                                DownloadProgressEvent?.Invoke(null, new DownloadProgressArgs { TransferredBytes = doneBytes, TotalBytes = totalBytes });
+                            }
                         }
-
-                        doneBytes += download.Item3;
                     }
                 }
             }
