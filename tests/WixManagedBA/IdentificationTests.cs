@@ -6,6 +6,9 @@ using Xunit;
 
 namespace Tests.WixManagedBA
 {
+    // Not the namespace Tests.InstallUtility of part 001's tests.
+    using InstallUtility = Wix.ManagedBA.InstallUtility;
+
     public class IdentificationTests
     {
         private const string Email = "user@example.com";

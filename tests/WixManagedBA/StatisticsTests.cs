@@ -10,6 +10,9 @@ using Xunit;
 
 namespace Tests.WixManagedBA
 {
+    // Not the namespace Tests.InstallUtility of part 001's tests.
+    using InstallUtility = Wix.ManagedBA.InstallUtility;
+
     public class StatisticsTests
     {
         internal static int FreePort()
