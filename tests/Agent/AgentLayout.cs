@@ -52,12 +52,22 @@ namespace Tests.Agent
             return new AgentRun(this, args);
         }
 
-        public static Process Run(string file, string args, string directory = null)
+        /// <summary>
+        /// The environment the agent runs in here: the stand-ins first on PATH, the display with
+        /// the notification area, and MONO_IOMAP so that Mono takes the agent's backslash paths.
+        /// </summary>
+        public static ProcessStartInfo StartInfo(string file, string args, string directory = null)
         {
             var startInfo = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = directory ?? "" };
             startInfo.EnvironmentVariables["PATH"] = Paths.Stubs + "/bin:" + startInfo.EnvironmentVariables["PATH"];
             startInfo.EnvironmentVariables["DISPLAY"] = Display;
-            var process = Process.Start(startInfo);
+            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return startInfo;
+        }
+
+        public static Process Run(string file, string args, string directory = null)
+        {
+            var process = Process.Start(StartInfo(file, args, directory));
             process.WaitForExit();
             return process;
         }
@@ -97,16 +107,8 @@ namespace Tests.Agent
         public AgentRun(AgentLayout layout, string args)
         {
             _layout = layout;
-            var startInfo = new ProcessStartInfo("mono", "Agent.exe " + args)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = Path.Combine(layout.Root, "Agent"),
-                RedirectStandardOutput = true
-            };
-            startInfo.EnvironmentVariables["PATH"] = Paths.Stubs + "/bin:" + startInfo.EnvironmentVariables["PATH"];
-            startInfo.EnvironmentVariables["DISPLAY"] = AgentLayout.Display;
-            // Lets Mono take the agent's backslash paths.
-            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var startInfo = AgentLayout.StartInfo("mono", "Agent.exe " + args, Path.Combine(layout.Root, "Agent"));
+            startInfo.RedirectStandardOutput = true;
             Process = Process.Start(startInfo);
             Process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             Process.BeginOutputReadLine();

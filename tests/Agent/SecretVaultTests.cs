@@ -26,7 +26,7 @@ namespace Tests.Agent
             Assert.Equal(0, AgentLayout.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout agent-test.key -out agent-test.crt -subj /CN=agent -days 1", AppDomain.CurrentDomain.BaseDirectory).ExitCode);
             Assert.Equal(0, AgentLayout.Run("openssl", "pkcs12 -export -legacy -inkey agent-test.key -in agent-test.crt -out " + certificate + " -passout pass:test", AppDomain.CurrentDomain.BaseDirectory).ExitCode);
 
-            var vault = Process.Start(new ProcessStartInfo("mono", "vault.exe server -config=config.hcl") { UseShellExecute = false, WorkingDirectory = Path.Combine(_layout.Root, "Vault") });
+            var vault = Process.Start(AgentLayout.StartInfo("mono", "vault.exe server -config=config.hcl", Path.Combine(_layout.Root, "Vault")));
             try
             {
                 Assert.True(WebUtils.WaitForPortIsOpen(8200, TimeSpan.FromSeconds(20), "localhost"));
