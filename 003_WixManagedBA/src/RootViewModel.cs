@@ -152,6 +152,8 @@ namespace Wix.ManagedBA
                 {
                     CustomBA.Model.EnvironmentType = value;
                     OnPropertyChanged(nameof(EnvironmentType));
+                    // The required space depends on the environment type.
+                    OnPropertyChanged(nameof(DiskSpaceRequired));
                 }
             }
         }
