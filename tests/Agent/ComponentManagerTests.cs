@@ -47,6 +47,18 @@ namespace Tests.Agent
         }
 
         [Fact]
+        public void StoppedAutoRestartProcess_ThatHadExited_IsNotRestarted()
+        {
+            // Exits after a second and is stopped before the watcher's first poll, 5 seconds in.
+            var exiting = new ManagedProcess(LogManager.GetLogger("exiting")).Init("exiting", "sleep", "1", ".");
+            exiting.LaunchProcess();
+            Assert.True(Paths.WaitFor(() => !exiting.IsRunning));
+
+            exiting.ShutdownProcess();
+            Assert.False(Paths.WaitFor(() => exiting.IsRunning, 7));
+        }
+
+        [Fact]
         public void UnknownComponent_Throws()
         {
             Assert.Throws<Exception>(() => _componentManager.StartComponent("missing"));

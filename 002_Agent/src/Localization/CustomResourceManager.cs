@@ -41,6 +41,7 @@ namespace Agent.Localization
                     AddResourceSet(localResourceSets, culture.Name, ref rs);
                     break;
                 }
+                resourceStream?.Dispose();
 
                 if (culture.Name == CultureInfo.InvariantCulture.Name)
                 {
@@ -57,7 +58,7 @@ namespace Agent.Localization
                 break;
             }
 
-            if (!ReferenceEquals(culture, requestedCulture))
+            if (rs != null && !ReferenceEquals(culture, requestedCulture))
             {
                 AddResourceSet(localResourceSets, requestedCulture.Name, ref rs);
             }

@@ -23,6 +23,9 @@ namespace Agent.Processes
 
         private int _retries;
 
+        // Only the watcher of the latest start may restart; an older one ends at its next poll.
+        private int _watcherGeneration;
+
         private readonly object _lockObject = new object();
         protected Dictionary<string, object> _environmentVariables;
 
@@ -151,7 +154,9 @@ namespace Agent.Processes
                 // Если требуется переподнима процесса, то уходим в бесконечное ожидание
                 if (AutoRestart && (!restart))
                 {
-                    Task.Run(() => WatchToRestart());
+                    _retries = RETRIES_TO_RESTART;
+                    var generation = ++_watcherGeneration;
+                    Task.Run(() => WatchToRestart(generation));
                 }
 
                 return true;
@@ -172,12 +177,12 @@ namespace Agent.Processes
                     return;
                 }
 
+                // Выставляем признак, что не требуется переподнята сервиса, если это AutoRestart сервис
+                if (AutoRestart)
+                    _retries = 0;
+
                 if (IsRunning)
                 {
-                    // Выставляем признак, что не требуется переподнята сервиса, если это AutoRestart сервис
-                    if (AutoRestart)
-                        _retries = 0;
-
                     if (StopArguments != null)
                     {
                         ExecuteStopCommand(_process);
@@ -214,7 +219,8 @@ namespace Agent.Processes
                     WorkingDirectory = WorkingDirectory
                 };
 
-                Process.Start(startInfo).WaitForExit(3000);
+                using (var stopProcess = Process.Start(startInfo))
+                    stopProcess.WaitForExit(3000);
                 _process.WaitForExit(3000);
             }
             catch (Exception e)
@@ -247,7 +253,8 @@ namespace Agent.Processes
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-                Process.Start(startInfo).WaitForExit(3000);
+                using (var taskkill = Process.Start(startInfo))
+                    taskkill.WaitForExit(3000);
             }
             catch (Exception e)
             {
@@ -297,12 +304,12 @@ namespace Agent.Processes
 
         /// <summary>
         /// Polls every 5 seconds and allows at most 8 restarts in total; the counter is not reset
-        /// after a successful restart. When it reaches 0 the loop, and so watching, ends.
+        /// after a successful restart. When it reaches 0, or a later start has its own watcher, the
+        /// loop, and so watching, ends.
         /// </summary>
-        private void WatchToRestart()
+        private void WatchToRestart(int generation)
         {
-            _retries = RETRIES_TO_RESTART;
-            while (_retries > 0)
+            while (_retries > 0 && generation == _watcherGeneration)
             {
                 System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
                 if (IsRunning)
@@ -310,7 +317,7 @@ namespace Agent.Processes
 
                 try
                 {
-                    if (_retries > 0)
+                    if (_retries > 0 && generation == _watcherGeneration)
                     {
                         _retries--;
                         LaunchProcess(restart:true);

@@ -17,7 +17,7 @@ namespace Agent.Processes
         /// <summary>
         /// Static, so the started state is shared by every instance, not kept per object.
         /// </summary>
-        private static bool _isStarted = false;
+        private static volatile bool _isStarted = false;
         private static object _lockObject = new object();
 
         private readonly Queue<ProcessAction> _queue = new Queue<ProcessAction>();
@@ -113,7 +113,10 @@ namespace Agent.Processes
             // throws here and does not stop the manager.
             while (_isStarted)
             {
-                if (_queue.Count == 0)
+                int count;
+                lock (_lockObject)
+                    count = _queue.Count;
+                if (count == 0)
                 {
                     Thread.Sleep(10); // Небольшая задержка, если в очереди ничего нет
                     continue;
@@ -121,7 +124,8 @@ namespace Agent.Processes
 
                 try
                 {
-                    action = _queue.Dequeue();
+                    lock (_lockObject)
+                        action = _queue.Dequeue();
 
                     switch (action.Action)
                     {
@@ -142,7 +146,8 @@ namespace Agent.Processes
             }
 
             // Requests still queued when the manager stops are dropped, not run.
-            _queue.Clear();
+            lock (_lockObject)
+                _queue.Clear();
         }
 
         private void ShutdownProcess(string processId)
