@@ -43,7 +43,7 @@ namespace Wix.ManagedBA
                                 // BundleUpgradeCode is a multi-string value; a value of any other
                                 // kind gives null and the subkey is skipped.
                                 var upgradeCodes = productKey.GetValue(BUNDLE_UPGRADE_CODE_KEY, null) as string[];
-                                if (upgradeCodes != null && upgradeCodes.All(x => x.Equals(upgradeCode, StringComparison.OrdinalIgnoreCase)))
+                                if (upgradeCodes != null && upgradeCodes.Any(x => x.Equals(upgradeCode, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     result = true;
                                     productName = productKey.GetValue(BUNDLE_DISPLAY_NAME_KEY, null).ToString();

@@ -91,6 +91,7 @@ namespace Wix.ManagedBA
                 var commandLine = Model.Command;
                 if (commandLine.Display == Display.Full)
                 {
+                    var layoutCanceled = false;
                     // The dialog must run on the UI dispatcher thread, since this can be called
                     // from other threads.
                     Dispatcher.Invoke(new System.Action(() =>
@@ -105,11 +106,14 @@ namespace Wix.ManagedBA
                         }
                         else
                         {
-                            // Cancelling the dialog closes the view, yet the layout is still
-                            // planned below with the default directory.
+                            // Cancelling the dialog closes the view once the user confirms the
+                            // cancel; then nothing is planned.
                             View.Close();
+                            layoutCanceled = !View.IsVisible;
                         }
                     }));
+                    if (layoutCanceled)
+                        return;
                 }
             }
             else

@@ -92,10 +92,7 @@ namespace Wix.ManagedBA
             {
                 if (this.environmentType != value)
                 {
-                    // Dev is always OR-ed into the stored value, so the field can differ from the
-                    // value that was assigned. Setting Server alone stores Server | Dev, which
-                    // means a later set of Server will not count as equal and will write again.
-                    this.environmentType = value | EnvironmentType.Dev;
+                    this.environmentType = value;
                     // The flags name is written with spaces removed, so "Server, Dev" becomes
                     // "Server,Dev". Enum.TryParse in InitializeInstallationType accepts that
                     // comma-separated form.

@@ -192,10 +192,13 @@ namespace Wix.ManagedBA
 
 		private void ApplyPhaseCount(object sender, ApplyPhaseCountArgs e)
 		{
-			// A new apply starts from zero progress and an empty message.
-			this.progressPhases = e.PhaseCount;
-			this.Progress = 0;
-			this.Message = "";
+			lock (this)
+			{
+				// A new apply starts from zero progress and an empty message.
+				this.progressPhases = e.PhaseCount;
+				this.Progress = 0;
+				this.Message = "";
+			}
 		}
 
 		private void ApplyProgress(object sender, ProgressEventArgs e)

@@ -18,8 +18,8 @@ namespace Wix.ManagedBA
         /// </summary>
         const string JSON_PATTERN = "{{\"source\": \"{0}\", \"userId\": \"{1}\", \"events\": [\"{{ {2} }}\"]}}";
         /// <summary>
-        /// Produces \"key\": \"value\" for use inside that embedded string. Values are inserted as
-        /// given, with no escaping.
+        /// Produces \"key\": \"value\" for use inside that embedded string. Text values go through
+        /// Escape first.
         /// </summary>
         const string JSON_FIELD_PATTERN = "\\\"{0}\\\": \\\"{1}\\\"";
         const string JSON_FIELD_OBJECT_PATTERN = "\\\"{0}\\\": {{ {1} }}";
@@ -149,6 +149,17 @@ namespace Wix.ManagedBA
             catch {}
         }
 
+        /// <summary>
+        /// A value stands in a JSON string inside the event, itself a JSON string, so quotes and
+        /// backslashes are escaped twice: a"b becomes a\\\"b.
+        /// </summary>
+        private static string Escape(string value)
+        {
+            for (var i = 0; i < 2; i++)
+                value = value?.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            return value;
+        }
+
         private static string CreateMessageJson(string eventMessage, bool onlyMessage = false, Dictionary<string, string> fields = null)
         {
             if (!_initialized)
@@ -158,15 +169,15 @@ namespace Wix.ManagedBA
 
             List<string> fieldList = new List<string>();
 
-            fieldList.Add(string.Format(JSON_FIELD_PATTERN, "message", eventMessage));
+            fieldList.Add(string.Format(JSON_FIELD_PATTERN, "message", Escape(eventMessage)));
             // A null version formats as an empty string. Booleans and numbers use their ToString
             // form, e.g. "True".
             fieldList.Add(string.Format(JSON_FIELD_PATTERN, "version", _version));
 
             if (!onlyMessage)
             {
-                fieldList.Add(string.Format(JSON_FIELD_PATTERN, "osName", _osName));
-                fieldList.Add(string.Format(JSON_FIELD_PATTERN, "installationType", _installationType));
+                fieldList.Add(string.Format(JSON_FIELD_PATTERN, "osName", Escape(_osName)));
+                fieldList.Add(string.Format(JSON_FIELD_PATTERN, "installationType", Escape(_installationType)));
                 fieldList.Add(string.Format(JSON_FIELD_PATTERN, "analyticsAccepted", _analyticsAccepted));
                 fieldList.Add(string.Format(JSON_FIELD_PATTERN, "botCount", _botCount));
 
@@ -187,7 +198,7 @@ namespace Wix.ManagedBA
                     foreach (var item in fields)
                     {
                         // Caller fields are added after the fixed ones.
-                        fieldList.Add(string.Format(JSON_FIELD_PATTERN, item.Key, item.Value));
+                        fieldList.Add(string.Format(JSON_FIELD_PATTERN, item.Key, Escape(item.Value)));
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Wix.ManagedBA
@@ -35,7 +36,7 @@ namespace Wix.ManagedBA
             DisplayName = element.Attribute("DisplayName").Value;
             EnvironmentType = (EnvironmentType)Enum.Parse(typeof(EnvironmentType), element.Attribute("EnvironmentType").Value);
             PackageIds = PackagesFeaturesDict.Parse(element.Attribute("PackageIds").Value);
-            RequiredRAMSize = double.Parse(element.Attribute("RequiredRAM").Value);
+            RequiredRAMSize = double.Parse(element.Attribute("RequiredRAM").Value, CultureInfo.InvariantCulture);
             // Without a size callback RequiredDiskSize stays 0.
             if (getRequiredSize != null)
             {

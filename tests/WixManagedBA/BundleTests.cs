@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 using Wix.ManagedBA;
 using Xunit;
@@ -46,6 +47,23 @@ namespace Tests.WixManagedBA
             Assert.Equal(2.0, bundle.GetRequredDiskSpace(EnvironmentType.Dev));
             Assert.Equal(3.0, bundle.GetRequredDiskSpace(EnvironmentType.Dev | EnvironmentType.Server));
             Assert.Equal(2.0, bundle.UxSelectableItems[0].RequiredDiskSize);
+        }
+
+        [Fact]
+        public void RequiredRamReadsTheSameInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+                var item = new UxSelectableItem(XElement.Parse(
+                    "<UxSelectableItem Id='Dev' DisplayName='Dev' EnvironmentType='Dev' PackageIds='Studio' RequiredRAM='1.5' />"));
+                Assert.Equal(1.5, item.RequiredRAMSize);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
