@@ -47,13 +47,14 @@ namespace InstallUtility
 
         static void AddRegValue(RegistryHive regHive, string key, string valueName, string value, bool x64)
         {
-            RegistryKey baseKey = RegistryKey.OpenBaseKey(regHive, x64 ? RegistryView.Registry64 : RegistryView.Registry32);
-            RegistryKey regKey = baseKey.CreateSubKey(key);
-
-            // When CreateSubKey returns null, the value is skipped without error and Main still
-            // returns 0.
-            if (regKey != null)
-                regKey.SetValue(valueName, value);
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(regHive, x64 ? RegistryView.Registry64 : RegistryView.Registry32))
+            using (RegistryKey regKey = baseKey.CreateSubKey(key))
+            {
+                // When CreateSubKey returns null, the value is skipped without error and Main still
+                // returns 0.
+                if (regKey != null)
+                    regKey.SetValue(valueName, value);
+            }
         }
     }
 }
