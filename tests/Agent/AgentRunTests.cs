@@ -92,7 +92,8 @@ namespace Tests.Agent
 
                 Assert.StartsWith("200", _layout.Post("components/server/stop"));
 
-                Assert.True(Paths.WaitFor(() => !File.Exists(pidFile) && !_layout.IsRunning("postgres")));
+                // The agent ends with its last component, so from here its API may no longer answer.
+                Assert.True(Paths.WaitFor(() => !File.Exists(pidFile) && AgentLayout.Pids("data/postgresql").Length == 0));
                 Assert.Contains("Launch stop command", agent.Output);
                 Assert.True(agent.Process.WaitForExit(15000));
             }
