@@ -21,8 +21,9 @@ namespace Agent.Util
 
         public static bool WaitForPortIsOpen(int port, TimeSpan timeout, string host)
         {
+            // The port is tried at least once, however short the timeout.
             var stopwatch = Stopwatch.StartNew();
-            while (stopwatch.Elapsed < timeout)
+            do
             {
                 try
                 {
@@ -36,6 +37,7 @@ namespace Agent.Util
                     Thread.Sleep(200);
                 }
             }
+            while (stopwatch.Elapsed < timeout);
 
             return false;
         }
