@@ -3,7 +3,6 @@ using Agent.Components;
 using Agent.Processes;
 using Unity;
 using Unity.Lifetime;
-using Unity.Injection;
 using Unity.WebApi;
 
 namespace Agent
@@ -31,29 +30,26 @@ namespace Agent
 
         public static UnityDependencyResolver GetDependencyResolver()
         {
-            return new UnityDependencyResolver(UnityConfig._container.Value);
+            return new UnityDependencyResolver(_container.Value);
         }
 
         public static void RegisterComponents()
         {
-            _container = new Lazy<IUnityContainer>(() =>
-            {
-                return GetContainer();
-            });
+            _container = new Lazy<IUnityContainer>(GetContainer);
 
             // Process classes are transient, so each resolve gives a new object to Init; the
             // managers, watcher and services are single shared instances.
-            _container.Value.RegisterType<ManagedProcess>(new InjectionMember[] { });
-            _container.Value.RegisterType<PostgresManagedProcess>(new InjectionMember[] { });
-            _container.Value.RegisterType<VaultManagedProcess>(new InjectionMember[] { });
-            _container.Value.RegisterType<StudioManagedProcess>(new InjectionMember[] { });
+            _container.Value.RegisterType<ManagedProcess>();
+            _container.Value.RegisterType<PostgresManagedProcess>();
+            _container.Value.RegisterType<VaultManagedProcess>();
+            _container.Value.RegisterType<StudioManagedProcess>();
 
-            _container.Value.RegisterSingleton<ProcessManager>(new InjectionMember[] { });
-            _container.Value.RegisterSingleton<ComponentManager>(new InjectionMember[] { });
-            _container.Value.RegisterSingleton<StudioWatcher>(new InjectionMember[] { });
+            _container.Value.RegisterSingleton<ProcessManager>();
+            _container.Value.RegisterSingleton<ComponentManager>();
+            _container.Value.RegisterSingleton<StudioWatcher>();
             
-            _container.Value.RegisterSingleton<AgentService>(new InjectionMember[] { });
-            _container.Value.RegisterSingleton<AgentNotifyService>(new InjectionMember[] { });
+            _container.Value.RegisterSingleton<AgentService>();
+            _container.Value.RegisterSingleton<AgentNotifyService>();
         }
     }
 }

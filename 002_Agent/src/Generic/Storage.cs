@@ -29,8 +29,7 @@ namespace Agent.Generic
         public T GetById(string id)
         {
             // Returns null for an unknown id, not an exception.
-            var item = default(T);
-            _objects.TryGetValue(id, out item);
+            _objects.TryGetValue(id, out var item);
             return item;
         }
     }

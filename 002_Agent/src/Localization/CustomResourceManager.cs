@@ -86,8 +86,8 @@ namespace Agent.Localization
             {
                 if (localResourceSets.ContainsKey(cultureName))
                 {
-                    var objA = (ResourceSet)localResourceSets[cultureName];
-                    if (ReferenceEquals(objA, rs))
+                    var cachedSet = (ResourceSet)localResourceSets[cultureName];
+                    if (ReferenceEquals(cachedSet, rs))
                     {
                         return;
                     }
@@ -95,11 +95,11 @@ namespace Agent.Localization
                     if (!localResourceSets.ContainsValue(rs))
                         rs.Dispose();
 
-                    rs = objA;
+                    rs = cachedSet;
                 }
                 else
                 {
-                    localResourceSets.Add((object)cultureName, (object)rs);
+                    localResourceSets.Add(cultureName, rs);
                 }
             }
         }

@@ -24,7 +24,7 @@ namespace Agent.Processes
                 // The first line of postmaster.pid is the server PID; a missing file, bad number
                 // or dead process all land in the catch and mean not running.
                 var pid = int.Parse(File.ReadLines(Path.Combine(WorkingDirectory,@"..\data\postgresql\postmaster.pid")).First());
-                Process process = Process.GetProcessById(pid);
+                Process.GetProcessById(pid);
                 return true;
             } 
             catch

@@ -57,7 +57,7 @@ namespace Agent.Util {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // This runs once per process and applies to every HTTPS call in the AppDomain, not
             // only vault calls; server certificates with any policy error are rejected.
-            ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => param3 == SslPolicyErrors.None;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
         }
 
         private X509Certificate2 _clientCertificate;

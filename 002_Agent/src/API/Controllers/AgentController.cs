@@ -10,7 +10,7 @@ namespace Agent.API.Controllers
     /// <summary>
     /// Local control endpoints; start calls only queue work and return before components are up.
     /// </summary>
-    [System.Web.Http.RoutePrefix("api/agent")]
+    [RoutePrefix("api/agent")]
     public class AgentController : ApiController
     {
         private readonly ILog _logger;

@@ -15,9 +15,9 @@ namespace Agent.API.Controllers
     {
         private IStorage<ManagedProcess> _processStorage;
         private ProcessManager _processManager;
-        public ProcessesController(IStorage<ManagedProcess> processRepository, ProcessManager processManager)
+        public ProcessesController(IStorage<ManagedProcess> processStorage, ProcessManager processManager)
         {
-            _processStorage = processRepository;
+            _processStorage = processStorage;
             _processManager = processManager;
         }
 
