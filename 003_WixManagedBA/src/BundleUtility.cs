@@ -112,7 +112,7 @@ namespace Wix.ManagedBA
                 // variable; errors are logged and swallowed.
                 var pkgsFtsDict = bundle.GetRequestedPackagesFeatures();
                 Engine.Log(LogLevel.Verbose, "Custom BA: save bundle packages\\features state to persisted variable - " + pkgsFtsDict);
-                Engine.StringVariables["BundlePackagesState"] = pkgsFtsDict.ToString();
+                Engine.StringVariables[Model.BUNDLE_PACKAGES_STATE_KEY] = pkgsFtsDict.ToString();
             }
             catch (Exception ex)
             {
@@ -129,7 +129,7 @@ namespace Wix.ManagedBA
                 var bundlePackages = string.Join(";", bundle.Packages.Values.Where(pkg => pkg.Customizable)
                     .Select(pkg => pkg.Id.Replace("FenvaLio", "")));                
                 Engine.Log(LogLevel.Verbose, "Custom BA: save all bundle packages list to persisted variable - " + bundlePackages);
-                Engine.StringVariables["BundlePackagesList"] = bundlePackages;
+                Engine.StringVariables[Model.BUNDLE_PACKAGES_LIST_KEY] = bundlePackages;
             }
             catch (Exception ex)
             {

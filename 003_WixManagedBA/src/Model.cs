@@ -27,8 +27,8 @@ namespace Wix.ManagedBA
         internal const string BundleServerAdminUsernameVariable = "ADMIN_USERNAME";
         internal const string BundleServerAdminPasswordVariable = "ADMIN_PASSWORD";
         internal const string BundleServerHostnameVariable = "CT_HOSTNAME";
-        private const string BundleAnalyticsAcceptedVariable = "ANALYTICS_ACCEPTED";
-        private const string BundleStatisticsUrlVariable = "STATISTICS_URL";
+        internal const string BundleAnalyticsAcceptedVariable = "ANALYTICS_ACCEPTED";
+        internal const string BundleStatisticsUrlVariable = "STATISTICS_URL";
         internal const string BundleEmailVariable = "EMAIL";
         private const string BundleLaunchVariable = "LAUNCH";
         internal const string BundleLanguageVariable = "LANG";

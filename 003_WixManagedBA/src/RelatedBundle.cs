@@ -19,8 +19,8 @@ namespace Wix.ManagedBA
             Model.BundleRPABotCountVariable,
             Model.BundleServerHostnameVariable,
             Model.BundleEmailVariable,
-            "ANALYTICS_ACCEPTED",
-            "STATISTICS_URL"
+            Model.BundleAnalyticsAcceptedVariable,
+            Model.BundleStatisticsUrlVariable
         };
 
         public string Id { get; private set; }
