@@ -175,8 +175,7 @@ namespace Wix.ManagedBA
                 if (subkey != null)
                 {
                     // A missing value gives null; a non-string value makes the cast throw.
-                    var value = (string) subkey.GetValue(name);
-                    return value;
+                    return (string)subkey.GetValue(name);
                 }
             }
 

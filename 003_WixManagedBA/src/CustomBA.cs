@@ -88,8 +88,7 @@ namespace Wix.ManagedBA
                 Model.LayoutDirectory = Directory.GetCurrentDirectory(); // default to the current directory
 
                 // If we are in full display mode, then ask the user for a place to layout
-                var commandLine = Model.Command;
-                if (commandLine.Display == Display.Full)
+                if (command.Display == Display.Full)
                 {
                     var layoutCanceled = false;
                     // The dialog must run on the UI dispatcher thread, since this can be called

@@ -31,10 +31,10 @@ namespace Wix.ManagedBA
         public static int MakeHResult(uint severity, uint facility, uint errorNo)
         {
             // The failure bit is always set, whatever value severity has.
-            var hr = (uint)0x80000000;
+            var hr = 0x80000000u;
             // e.g. facility 500 with errorNo 1 gives 0x81F40001.
             hr |= (facility << 16);
-            hr |= (errorNo);
+            hr |= errorNo;
             return (int)hr;
         }
     }

@@ -457,7 +457,7 @@ namespace Wix.ManagedBA
                 // Wait while engine elevated          
                 while (!CustomBA.Model.Elevated && !this.root.Canceled)
                 {
-                    await System.Threading.Tasks.Task.Delay(100);
+                    await Task.Delay(100);
                 }
 
                 if (this.root.Canceled)
@@ -989,8 +989,7 @@ namespace Wix.ManagedBA
         /// </summary>
         private void FinishInstallation()
         {
-            Command command = CustomBA.Model.Command;
-            if (command.Display == Display.Full || CustomBA.Model.Command.Display == Display.Passive)
+            if (CustomBA.Model.Command.Display == Display.Full || CustomBA.Model.Command.Display == Display.Passive)
             {
                 // Close window asynchronously
                 CustomBA.Model.Engine.Log(LogLevel.Verbose, "Automatically closing the window.");

@@ -19,20 +19,20 @@ namespace Wix.ManagedBA
         /// </summary>
         public static List<CultureInfo> GetSupportedCultures()
         {
-            var sc = Properties.Resources.SupportedCultures;
+            var supportedCultures = Properties.Resources.SupportedCultures;
 
             var cultures = new List<CultureInfo>();
             try
             {
                 // Entries may be separated by ';' or ','; empty entries are skipped.
-                foreach (var culture in sc.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var culture in supportedCultures.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     cultures.Add(CultureInfo.GetCultureInfo(culture));
                 }
             }
             catch
             {
-                Logger.InfoFormat("Supported cultures: Cannot parse the list '{0}'.", sc);
+                Logger.InfoFormat("Supported cultures: Cannot parse the list '{0}'.", supportedCultures);
             }
 
             if (!cultures.Contains(DefaultCulture))

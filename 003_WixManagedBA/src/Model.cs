@@ -62,7 +62,7 @@ namespace Wix.ManagedBA
         /// </summary>
         private EnvironmentType environmentType = EnvironmentType.Server | EnvironmentType.Dev;
 
-        public XNamespace ManifestNamespace = (XNamespace)"http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
+        public XNamespace ManifestNamespace = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
 
         public Model(BootstrapperApplication bootstrapper)
         {
@@ -344,7 +344,7 @@ namespace Wix.ManagedBA
                 // 12 GB free gives ceil(6 - 3) = 3, and 8 cores gives min(3, 8) = 3, so the
                 // recommendation is 3. With 4 GB free, ceil(2 - 3) = -1 is lifted to 1, and the
                 // outer clamp then raises it to 2.
-                var botCountFromMemory = (int)Math.Max(1, Math.Ceiling((Convert.ToDouble(ComputerUtility.GetFreeMemoryInGigaBytes()) / 2) - 3));
+                var botCountFromMemory = (int)Math.Max(1, Math.Ceiling((ComputerUtility.GetFreeMemoryInGigaBytes() / 2) - 3));
                 var botCountFromCpu = Math.Min(botCountFromMemory, ComputerUtility.GetLogicalCPUCores());
                 return Math.Min(16, Math.Max(2, botCountFromCpu));
             }
@@ -442,9 +442,7 @@ namespace Wix.ManagedBA
             foreach (var payload in packagePayloads)
             {
                 var packageId = payload.Attribute("Payload").Value;
-                var package = default(BundlePackage);
-
-                if (this.BundlePackages.TryGetValue(packageId, out package))
+                if (this.BundlePackages.TryGetValue(packageId, out var package))
                 {
                     package.Source = payload.Attribute("Name").Value;
 

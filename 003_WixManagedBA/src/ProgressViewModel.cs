@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.ComponentModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using Debug = System.Diagnostics.Debug;
-using Message = System.Windows.MessageBox;
 
 namespace Wix.ManagedBA
 {
@@ -113,7 +111,7 @@ namespace Wix.ManagedBA
 				{
 					// The message is not shown here; the engine's result is kept unless the user
 					// canceled.
-					e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : e.Result;
+					e.Result = this.root.Canceled ? Result.Cancel : e.Result;
 				}
 			}
 		}
@@ -154,7 +152,7 @@ namespace Wix.ManagedBA
 					StatisticsUtility.LastExecutedPackage = e.PackageId;
 				}
 
-				e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.None;
+				e.Result = this.root.Canceled ? Result.Cancel : Result.None;
 			}
 		}
 
@@ -170,7 +168,7 @@ namespace Wix.ManagedBA
 
 				// Cleared so a later message box caption falls back to the bundle name.
 				this.root.CurrentPackage = null;
-				e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : e.Result;
+				e.Result = this.root.Canceled ? Result.Cancel : e.Result;
 			}
 		}
 
@@ -205,7 +203,7 @@ namespace Wix.ManagedBA
 		{
 			lock (this)
 			{
-				e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.None;
+				e.Result = this.root.Canceled ? Result.Cancel : Result.None;
 			}
 		}
 
@@ -215,7 +213,7 @@ namespace Wix.ManagedBA
 			{
 				this.Progress = 0;
 				this.Message = Application.Current.Resources["ProgressViewCacheBegin"].ToString();
-				e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.None;
+				e.Result = this.root.Canceled ? Result.Cancel : Result.None;
 			}
 		}
 
@@ -227,7 +225,7 @@ namespace Wix.ManagedBA
 				// Cache and execute percentages are summed and divided by the phase count, e.g. 2
 				// phases with cache 100 and execute 40 give 70.
 				this.Progress = (this.cacheProgress + this.executeProgress) / this.progressPhases;
-				e.Result = this.root.Canceled ? Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel : Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.None;
+				e.Result = this.root.Canceled ? Result.Cancel : Result.None;
 			}
 		}
 
@@ -259,7 +257,7 @@ namespace Wix.ManagedBA
 					// We must inform BA to stop Bootstrapper.Apply to enforce overall progress finish. 
 					// When uninstall older version during update the "cancel" this BA dialog must not lead to Engine stop, 
 					// since this can cause System restore point failure.
-					e.Result = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result.Cancel;
+					e.Result = Result.Cancel;
 				}
 			}
 		}

@@ -19,7 +19,6 @@ namespace Wix.ManagedBA
     using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
     using System.Linq;
     using View;
-    using System.Collections.Generic;
     using System.Globalization;
 
     /// <summary>

@@ -82,7 +82,7 @@ namespace Wix.ManagedBA
                 // Only the package ids matter here; the listed features do not change the size.
                 if (packages.ContainsKey(pkg.Id))
                 {
-                    size += (double)pkg.InstalledSize;
+                    size += pkg.InstalledSize;
                 }
             }
 

@@ -88,10 +88,7 @@ namespace Wix.ManagedBA
         // fire and forget
         public async static void SendStartEventAsync()
         {
-
-            string json;
-            json = CreateMessageJson($"Started {_actionType}");
-            await SendAsync(json);
+            await SendAsync(CreateMessageJson($"Started {_actionType}"));
         }
 
         // fire and forget
@@ -107,9 +104,7 @@ namespace Wix.ManagedBA
                 fields["user.language"] = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
             }
 
-            string json;
-            json = CreateMessageJson($"Successful {_actionType}", fields: fields);
-            await SendAsync(json);
+            await SendAsync(CreateMessageJson($"Successful {_actionType}", fields: fields));
         }
 
         // fire and forget
@@ -121,18 +116,14 @@ namespace Wix.ManagedBA
             if (LastExecutedPackage != null)
                 fields[state + "Package"] = LastExecutedPackage;
 
-            string json;
-            json = CreateMessageJson($"{_actionType} {state}", fields: fields);
-            await SendAsync(json);
+            await SendAsync(CreateMessageJson($"{_actionType} {state}", fields: fields));
         }
 
         // fire and forget
         public async static void SendEventAsync(string eventMessage)
         {
-            string json;
             // Custom events carry only message and version, with no OS or install details.
-            json = CreateMessageJson(eventMessage, onlyMessage: true);
-            await SendAsync(json);
+            await SendAsync(CreateMessageJson(eventMessage, onlyMessage: true));
         }
 
         private async static Task SendAsync(string json)
@@ -204,8 +195,7 @@ namespace Wix.ManagedBA
             }
             // Example: {"source": "downloader", "userId": "anonymous", "events": ["{ \"message\":
             // \"Started Update\", \"version\": \"2.1\" }"]}
-            string result = string.Format(JSON_PATTERN, SOURCE, _userId, string.Join(", ", fieldList));
-            return result;
+            return string.Format(JSON_PATTERN, SOURCE, _userId, string.Join(", ", fieldList));
         }
     }
 }
